@@ -110,6 +110,9 @@ namespace TrueThrough
             // Echoing the current toggle request at startup keeps a request left from an earlier
             // session from flipping visibility.
             view.Write(68, toggleSeq);
+            // Starting from the input sequence at 40 and the wheel count at 56 left by an earlier
+            // session keeps a count of 7 from scrolling 420 pixels and an old press from replaying.
+            inputSeq = view.ReadInt32(40); lastWheel = view.ReadInt32(56);
             inputTimer.Interval = 16;
             inputTimer.Tick += delegate
             {
@@ -172,6 +175,9 @@ namespace TrueThrough
                     int row = (y - clientHeight + 192) / 48, col = x * 10 / Math.Max(1, canvas.Width);
                     if (row >= 0 && row < 4 && col >= 0 && col < 10) Type(KeysRows[row][col]);
                 }
+                // A release over the keys still ends a held footer button, so SCROLL DOWN held and
+                // dragged up into the keys stops repeating when let go there.
+                if (!down && was) ReleasePointer();
                 return;
             }
             if (down && !was)

@@ -110,6 +110,15 @@ public class BridgeTests
             hub.Send(420, 620, 1);
             Assert.True(Hub.Until(() => top() >= 120 + 120 + 90));
             hub.Send(420, 620, 0);
+            // With the keyboard shown, a press on SCROLL DOWN dragged up into the keyboard rows and
+            // let go there stops the repeat.
+            hub.Tap(580, 620);
+            hub.Send(420, 620, 1);
+            hub.Send(420, 500, 1);
+            hub.Send(420, 500, 0);
+            int stopped = top();
+            Hub.Until(() => false, 500);
+            Assert.Equal(stopped, top());
         }
     }
 
