@@ -41,7 +41,7 @@ namespace TrueThrough
             if (seq % 2 != 0 || seq == shownSeq) return;
             int width = view.ReadInt32(8), height = view.ReadInt32(12);
             byte[] pixels = new byte[width * height * 4];
-            view.ReadArray(128, pixels, 0, pixels.Length);
+            view.ReadArray(VRHubBridge.Header, pixels, 0, pixels.Length);
             // A sequence that changed during the copy means the frame may be torn; the next tick tries again.
             if (view.ReadInt32(16) != seq) return;
             Bitmap next = new Bitmap(width, height, PixelFormat.Format32bppArgb);
