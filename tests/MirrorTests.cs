@@ -1,3 +1,5 @@
+using System;
+using System.Drawing;
 using System.IO.MemoryMappedFiles;
 using System.Windows.Forms;
 using TrueThrough;
@@ -10,10 +12,10 @@ public class MirrorTests
     [Fact]
     public void MirrorsFormIntoBlock()
     {
-        string name = "mirror-" + System.Guid.NewGuid();
-        using (Form form = new Form { ClientSize = new System.Drawing.Size(1000, 600) })
+        string name = "mirror-" + Guid.NewGuid();
+        using (Form form = new Form { ClientSize = new Size(1000, 600) })
         {
-            form.Controls.Add(new Button { Text = "OK", Bounds = new System.Drawing.Rectangle(10, 10, 100, 40) });
+            form.Controls.Add(new Button { Text = "OK", Bounds = new Rectangle(10, 10, 100, 40) });
             form.Show();
             using (VRHubBridge bridge = new VRHubBridge(form, name))
             using (MemoryMappedFile block = MemoryMappedFile.OpenExisting(name))
@@ -33,9 +35,9 @@ public class MirrorTests
                 // Row 610, column 10 lies in HIDE HUB; pixels are stored as B, G, R, A.
                 long at = VRHubBridge.Header + (610 * 1000 + 10) * 4;
                 Assert.Equal(new byte[] { 251, 233, 220 }, new[] { view.ReadByte(at), view.ReadByte(at + 1), view.ReadByte(at + 2) });
-                form.ClientSize = new System.Drawing.Size(2000, 1000);
+                form.ClientSize = new Size(2000, 1000);
                 bridge.Capture();
-                Assert.Equal(new System.Drawing.Size(1600, 852), bridge.FrameSize);
+                Assert.Equal(new Size(1600, 852), bridge.FrameSize);
             }
         }
     }
